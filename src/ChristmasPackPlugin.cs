@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Configuration;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -260,8 +259,8 @@ namespace ChristmasPack
 		private static void BodyCatalogInit()
 		{
 			BeforeBodyCatalogInit();
-			// The lookup asks only for a static, non-public Awake.
-			MethodInfo mi = typeof(SkinDef).GetMethod("Awake", BindingFlags.Static | BindingFlags.NonPublic);
+			// Awake is a private instance method, so the lookup asks for a non-public instance Awake.
+			MethodInfo mi = typeof(SkinDef).GetMethod("Awake", BindingFlags.Instance | BindingFlags.NonPublic);
 			// While the three skins are built, Awake is replaced with a no-op that never calls
 			// orig, so SkinDefs created by CreateInstance skip Awake's body. The hook is removed
 			// right after, so SkinDefs created later behave normally.
