@@ -295,15 +295,15 @@ namespace ChristmasPack
 					ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin because \"" + body + "\" doesn't exist");
 					return;
 				}
-				ModelLocator component = bodyPrefab.GetComponent<ModelLocator>();
-				if (!component)
+				ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+				if (!modelLocator)
 				{
 					ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + body + "\" because it doesn't have \"ModelLocator\" component");
 					return;
 				}
 				// If modelTransform is null, this throws a NullReferenceException, which the
 				// general catch below reports.
-				GameObject modelObject = component.modelTransform.gameObject;
+				GameObject modelObject = modelLocator.modelTransform.gameObject;
 				ModelSkinController modelSkinController = (modelObject) ? modelObject.GetComponent<ModelSkinController>() : null;
 				if (!modelSkinController)
 				{
@@ -460,10 +460,10 @@ namespace ChristmasPack
 				// the real error.
 				ChristmasPackPlugin.InstanceLogger.LogError(ex.InnerException);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + body + "\"");
-				ChristmasPackPlugin.InstanceLogger.LogError(ex2);
+				ChristmasPackPlugin.InstanceLogger.LogError(ex);
 			}
 		}
 
@@ -484,13 +484,13 @@ namespace ChristmasPack
 					ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin because \"" + body + "\" doesn't exist");
 					return;
 				}
-				ModelLocator component = bodyPrefab.GetComponent<ModelLocator>();
-				if (!component)
+				ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+				if (!modelLocator)
 				{
 					ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + body + "\" because it doesn't have \"ModelLocator\" component");
 					return;
 				}
-				GameObject modelObject = component.modelTransform.gameObject;
+				GameObject modelObject = modelLocator.modelTransform.gameObject;
 				ModelSkinController modelSkinController = (modelObject) ? modelObject.GetComponent<ModelSkinController>() : null;
 				if (!modelSkinController)
 				{
@@ -607,10 +607,10 @@ namespace ChristmasPack
 				ChristmasPackPlugin.InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
 				ChristmasPackPlugin.InstanceLogger.LogError(ex.InnerException);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + body + "\"");
-				ChristmasPackPlugin.InstanceLogger.LogError(ex2);
+				ChristmasPackPlugin.InstanceLogger.LogError(ex);
 			}
 		}
 
@@ -631,13 +631,13 @@ namespace ChristmasPack
 					ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin because \"" + body + "\" doesn't exist");
 					return;
 				}
-				ModelLocator component = bodyPrefab.GetComponent<ModelLocator>();
-				if (!component)
+				ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+				if (!modelLocator)
 				{
 					ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + body + "\" because it doesn't have \"ModelLocator\" component");
 					return;
 				}
-				GameObject modelObject = component.modelTransform.gameObject;
+				GameObject modelObject = modelLocator.modelTransform.gameObject;
 				ModelSkinController modelSkinController = (modelObject) ? modelObject.GetComponent<ModelSkinController>() : null;
 				if (!modelSkinController)
 				{
@@ -737,10 +737,10 @@ namespace ChristmasPack
 				ChristmasPackPlugin.InstanceLogger.LogWarning("Field causing issue: " + ex.Message);
 				ChristmasPackPlugin.InstanceLogger.LogError(ex.InnerException);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				ChristmasPackPlugin.InstanceLogger.LogWarning("Failed to add \"" + skinName + "\" skin to \"" + body + "\"");
-				ChristmasPackPlugin.InstanceLogger.LogError(ex2);
+				ChristmasPackPlugin.InstanceLogger.LogError(ex);
 			}
 		}
 
