@@ -55,7 +55,7 @@ namespace ChristmasPack
 			// FindBodyPrefab and FindBodyIndex only work once the body catalog is filled, so skin
 			// creation is deferred until then. If the catalog is already available, the callback
 			// may run at once.
-			BodyCatalog.availability.CallWhenAvailable(new Action(BodyCatalogInit));
+			BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);
 			// The display names are applied each time the language strings load, after the game's
 			// own strings, so switching language keeps them.
 			HookEndpointManager.Add(typeof(Language).GetMethod("LoadStrings"), new Action<Action<Language>, Language>(LanguageLoadStrings));
@@ -103,7 +103,7 @@ namespace ChristmasPack
 				// This subscription has to happen before AddCommandoBodySMandoSkin raises the
 				// event. Otherwise the new SkinDef never reaches the manager and the scarf is
 				// never attached.
-				ChristmasPackPlugin.CommandoBodySMandoSkinAddedEvent += new EventHandler<SkinAddedArgs>(onSkinAdded);
+				ChristmasPackPlugin.CommandoBodySMandoSkinAddedEvent += onSkinAdded;
 			}
 
 			internal void AfterBodyCatalogInit()
@@ -442,7 +442,7 @@ namespace ChristmasPack
 				});
 				// Array.Resize allocates a new array. For example, a controller with 3 skins gets
 				// a 4-element copy, and the new skin goes in at index 3.
-				Array.Resize<SkinDef>(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
+				Array.Resize(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
 				modelSkinController.skins[modelSkinController.skins.Length - 1] = skin;
 				// The catalog still points at the old array, so its entry is replaced with the
 				// resized one. Without this, the new skin would not appear in the catalog's list
@@ -596,7 +596,7 @@ namespace ChristmasPack
 				{
 					skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
 				});
-				Array.Resize<SkinDef>(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
+				Array.Resize(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
 				modelSkinController.skins[modelSkinController.skins.Length - 1] = skin;
 				BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
 				MageBodyXMageSkinAdded(skin, bodyPrefab);
@@ -724,7 +724,7 @@ namespace ChristmasPack
 				{
 					skin.projectileGhostReplacements = Array.Empty<SkinDef.ProjectileGhostReplacement>();
 				});
-				Array.Resize<SkinDef>(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
+				Array.Resize(ref modelSkinController.skins, modelSkinController.skins.Length + 1);
 				modelSkinController.skins[modelSkinController.skins.Length - 1] = skin;
 				BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(bodyPrefab)] = modelSkinController.skins;
 				// Raising this event is what hands the SkinDef to the dynamic skin manager through
